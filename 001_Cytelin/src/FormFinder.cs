@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Collections;
 using System.Windows.Forms;
+using Cytelin.CyveTroUnit;
 
 namespace Cytelin
 {
@@ -35,7 +36,7 @@ namespace Cytelin
 		/// </summary>
 		private ArrayList stockWatch = new ArrayList ();
 
-		private CyveTroTask taskMain;
+		private CyveTroUnitTask taskMain;
 
 		public FormFinder()
 		{
@@ -224,7 +225,7 @@ namespace Cytelin
 
 			if (checkList != null)
 			{
-				taskMain = new CyveTroTask ();
+				taskMain = new CyveTroUnitTask ();
 			
 				foreach (CheckList l in checkList)
 				{

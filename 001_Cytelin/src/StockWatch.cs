@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Cytelin.CyveTroUnit;
 
 namespace Cytelin
 {
@@ -25,8 +26,8 @@ namespace Cytelin
 		public delegate void StockWatchEventHandler(object sender, StockWatchEventArgs e);
 		public event StockWatchEventHandler FindBlockTrade;
 
-		CyveTroClient ddeClient;
-		CyveTroTask taskMain;
+		CyveTroUnitClient ddeClient;
+		CyveTroUnitTask taskMain;
 		string name;
 		int volume;
 		int block;
@@ -36,11 +37,11 @@ namespace Cytelin
 		{
 		}
 
-		public StockWatch (CyveTroTask task, string stockcode, int lot)
+		internal StockWatch (CyveTroUnitTask task, string stockcode, int lot)
 		{
 			taskMain = task;
 			
-			ddeClient = new CyveTroClient("RSS", stockcode, taskMain);
+			ddeClient = new CyveTroUnitClient("RSS", stockcode, taskMain);
 			byte[] buf = ddeClient.Request ("銘柄コード", 1, 60000);
 			name = Encoding.Default.GetString (buf).Replace ("\0","");
 			name += " ";
@@ -86,7 +87,7 @@ namespace Cytelin
 			// never reported.
 			volume = Convert.ToInt32 (es);
 
-			ddeClient.Advise += new CyveTroClient.NotifyEventHandler(OnNotifyEvent);
+			ddeClient.Advise += new CyveTroUnitClient.NotifyEventHandler(OnNotifyEvent);
 			ddeClient.StartNotify ("出来高", 1, true, 60000);
 		}
 
@@ -102,7 +103,7 @@ namespace Cytelin
 			FindBlockTrade (this, s);
 		}
 
-		private void OnNotifyEvent(object sender, CyveTroClient.NotifyEventArgs args)
+		private void OnNotifyEvent(object sender, CyveTroUnitClient.NotifyEventArgs args)
 		{
 			if (args.Item == "出来高")
 			{
