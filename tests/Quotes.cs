@@ -76,7 +76,7 @@ namespace Cytelin.Tests
 			program.StandardInput.WriteLine();
 			StringBuilder rows = new StringBuilder();
 			string row;
-			while ((row = program.StandardOutput.ReadLine()) != "")
+			while (!String.IsNullOrEmpty(row = program.StandardOutput.ReadLine()))
 			{
 				rows.Append(row + "\n");
 			}
