@@ -353,6 +353,7 @@ namespace Cytelin
 				checkList = new ArrayList ();
 				
 				string strLine;
+				using (sr)
 				while ((strLine = sr.ReadLine ()) != null)
 				{
 					if (strLine.Length > 0)
@@ -361,7 +362,7 @@ namespace Cytelin
 						// stock entries.
 						if ((strLine[0] != '$') && (strLine[0] != '#') && (strLine[0] != '\''))
 						{
-							string[] spLine = strLine.Split (new char[] { ' ', ',', ':' });
+							string[] spLine = strLine.Split (new char[] { ' ', ',', ':' }, StringSplitOptions.RemoveEmptyEntries);
 						
 							if (spLine.Length == 1)
 							{
@@ -399,7 +400,7 @@ namespace Cytelin
 						}
 						else if (strLine[0] == '$')
 						{
-							string[] spLine = strLine.Split (new char[] { ' ', ',', ':' });
+							string[] spLine = strLine.Split (new char[] { ' ', ',', ':' }, StringSplitOptions.RemoveEmptyEntries);
 							
 							if ((spLine.Length >= 2) && (spLine[1] == "ON"))
 							{

@@ -73,9 +73,8 @@ namespace Cytelin
 			else
 			{
 				string[] exch = stockcode.Split ('.');
-				// A non-numeric code needs at least three dot-separated parts, or indexing exch[2]
-				// throws.
-				switch (exch[2].ToUpper ())
+				// A non-numeric code is tpx when its third dot-separated part is T.
+				switch ((exch.Length > 2) ? exch[2].ToUpper () : "")
 				{
 					case "T": tpx = true; break;
 				}
