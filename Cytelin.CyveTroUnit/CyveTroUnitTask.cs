@@ -17,9 +17,9 @@ namespace Cytelin.CyveTroUnit
 			// DDEML still calls through it.
 			callback = new CyveTroUnit.DdeDelegate(OnDdeCallback);
 
-			uint Result = CyveTroUnit.DdeInitialize(ref _InstanceId, callback, Cytelin.CyveTroUnit.DDEDefine.APPCMD_CLIENTONLY, 0);
+			uint Result = CyveTroUnit.DdeInitialize(ref _InstanceId, callback, DDEDefine.APPCMD_CLIENTONLY, 0);
 			// A zero instance id counts as failure even when the error code reports success.
-			if(Result != Cytelin.CyveTroUnit.DDEDefine.DMLERR_NO_ERROR || _InstanceId == 0)
+			if(Result != DDEDefine.DMLERR_NO_ERROR || _InstanceId == 0)
 			{
 				String Message = CyveTroUnitResource.GetString("Exception.InitializeFailed");
 				throw new CyveTroUnitException(Message);
@@ -101,7 +101,7 @@ namespace Cytelin.CyveTroUnit
 				StringBuilder sb = new StringBuilder(256);
 				// The capacity caps the result, so a string longer than the 255 characters plus
 				// terminator that the buffer holds comes back cut short.
-				CyveTroUnit.DdeQueryString(_InstanceId, stringHandle, sb, (uint)sb.Capacity, 0x3EC);
+				CyveTroUnit.DdeQueryString(_InstanceId, stringHandle, sb, (uint)sb.Capacity, DDEDefine.CP_WINANSI);
 				return sb.ToString();
 			}
 			return null;
